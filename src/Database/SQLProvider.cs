@@ -103,9 +103,7 @@ namespace ScriptApplier.Database
                 return;
             }
 
-            // The count includes .sql files in subdirectories, but only the top-level files
-            // 1.sql..N.sql are run.
-            Int32 cont = Directory.GetFiles(directory, "*.sql", SearchOption.AllDirectories).Length;
+            Int32 cont = Directory.GetFiles(directory, "*.sql", SearchOption.TopDirectoryOnly).Length;
             for (Int32 i = 1; i <= cont; i++)
             {
                 numScript = i.ToString() + ".sql";

@@ -1,0 +1,1 @@
+CREATE DATABASE ADD_Catalogos

@@ -1,0 +1,3 @@
+CREATE OR ALTER PROCEDURE spBackupDB @backupPath NVARCHAR(260), @dbName NVARCHAR(128)
+AS
+BACKUP DATABASE @dbName TO DISK = @backupPath

@@ -1,0 +1,10 @@
+CREATE OR ALTER PROCEDURE Schema_SP_ValidateDB @Schema NVARCHAR(50), @DataBase NVARCHAR(128)
+AS
+SELECT CASE
+    WHEN COUNT(1) = 0 THEN 0
+    WHEN SUM(CASE WHEN OBJECT_ID(CONCAT(@DataBase, '.dbo.', ObjectName)) IS NULL THEN 0 ELSE 1 END) = COUNT(1) THEN 1
+    WHEN SUM(CASE WHEN OBJECT_ID(CONCAT(@DataBase, '.dbo.', ObjectName)) IS NULL THEN 0 ELSE 1 END) = 0 THEN 3
+    ELSE 2
+END AS ValidCode
+FROM SchemaTemplate
+WHERE TemplateName = @Schema
