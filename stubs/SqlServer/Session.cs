@@ -185,7 +185,7 @@ namespace SqlServer
                 answer.Write(new byte[] { 0, 0, 0, 0, 0x01, 0x00, types[i] });
                 if (types[i] == 0xE7)
                 {
-                    UInt16(answer, PacketSize);
+                    UInt16(answer, 8000);
                     answer.Write(Collation);
                 }
                 else
