@@ -73,9 +73,10 @@ namespace SqlServer
             database = database.Length == 0 ? "master" : database;
             var answer = new MemoryStream();
 
-            if (!user.Equals(_user, StringComparison.OrdinalIgnoreCase) || password != _password || !_databases.Exists(database))
+            var exists = _databases.Exists(database);
+            if (!user.Equals(_user, StringComparison.OrdinalIgnoreCase) || password != _password || !exists)
             {
-                var message = _databases.Exists(database)
+                var message = exists
                     ? string.Format("Login failed for user '{0}'.", user)
                     : string.Format("Cannot open database \"{0}\" requested by the login. The login failed. Login failed for user '{1}'.", database, user);
                 Error(answer, 18456, 14, message);
