@@ -75,8 +75,8 @@ namespace ScriptApplier {
 
                 return result;
             }
-            catch (Exception) {
-                mError = "Ocurrió un error en el proceso de aplicación de los scripts";
+            catch (Exception ex) {
+                mError = "Ocurrió un error en el proceso de aplicación de los scripts - " + ex.Message;
                 var err = new LogEntry(string.Format("{0} - {1}", MethodBase.GetCurrentMethod().Name, mError), "Trace", 1, 1, TraceEventType.Error, "ScriptApplier", null);
                 Logger.Write(err);
                 return false;
@@ -113,8 +113,8 @@ namespace ScriptApplier {
                 return true;
             }
             catch (Exception ex) {
-                mError = "Ocurrió un error en el proceso de aplicación de los scripts";
-                var err = new LogEntry(string.Format("{0} - {1} - {2}", MethodBase.GetCurrentMethod().Name, mError, ex.Message), "Trace", 1, 1, TraceEventType.Error, "ScriptApplier", null);
+                mError = "Ocurrió un error en el proceso de aplicación de los scripts - " + ex.Message;
+                var err = new LogEntry(string.Format("{0} - {1}", MethodBase.GetCurrentMethod().Name, mError), "Trace", 1, 1, TraceEventType.Error, "ScriptApplier", null);
                 Logger.Write(err);
                 return false;
             }
@@ -163,11 +163,13 @@ namespace ScriptApplier {
                     var lstFolders = listaFolder.Split(',');
 
                     foreach (var item in lstFolders) {
-                        dbProvider.execMultipleSqlFile(item);
+                        if (!dbProvider.execMultipleSqlFile(item)) {
+                            return false;
+                        }
                     }
                 }
                 else {
-                    dbProvider.execMultipleSqlFileSystem(DirectoryScriptSource);
+                    return dbProvider.execMultipleSqlFileSystem(DirectoryScriptSource);
                 }
 
                 return true;
@@ -183,12 +185,14 @@ namespace ScriptApplier {
         /// <summary>
         /// A new DB_Directory gets schemas plus scripts. An existing one whose version differs from
         /// _saciVersion is backed up and its schemas reapplied before validation. If the repair
-        /// step fails it is restored and an exception is thrown, so this path never returns false.
+        /// step fails, a backup taken in this call is restored and an exception is thrown, so this
+        /// path never returns false.
         /// </summary>
         private bool applyDBDirectory() {
             var src = "DBDirectory";
             var dbName = "DB_Directory";
             var result = 0;
+            var hasBackup = false;
 
             if (!dbProvider.existsDB(dbName)) {
                 // Create database
@@ -204,7 +208,7 @@ namespace ScriptApplier {
                 // getSchemaVersion must run after changeDB, because it reads from whichever
                 // database is current.
                 if (!dbProvider.getSchemaVersion().Equals(_saciVersion)) {
-                    backupDB(src, dbName);
+                    hasBackup = backupDB(src, dbName);
 
                     if (!applySchemas()) {
                         return false;
@@ -217,7 +221,9 @@ namespace ScriptApplier {
             // Validation result 1 means up to date; any other value goes to applyOptionStep with
             // the same code.
             if (result != 1 && !applyOptionStep(result, src, dbName)) {
-                restoreDB(src, dbName);
+                if (hasBackup) {
+                    restoreDB(src, dbName);
+                }
                 launchException(dbName);
             }
 

@@ -92,6 +92,14 @@ namespace ScriptApplier.Tests
             Assert.Equal(1, Scalar("Destino", "SELECT COUNT(1) FROM Pasos"));
             Assert.Equal("", _log.ToString());
 
+            // A failing script stops the run and the call.
+            var failing = Path.Combine(_data, "fallo");
+            Directory.CreateDirectory(failing);
+            File.WriteAllText(Path.Combine(failing, "1.sql"), "INSERT INTO NoExiste (Numero) VALUES (1)");
+            File.WriteAllText(Path.Combine(failing, "2.sql"), "INSERT INTO Pasos (Numero) VALUES (2)");
+            Assert.False(Applier("Destino").ApplySqlScript(failing, 1));
+            Assert.Equal(1, Scalar("Destino", "SELECT COUNT(1) FROM Pasos"));
+
             var applier = Applier("Destino");
             Assert.False(applier.ApplySqlScript(Path.Combine(folder, "falta"), 1));
             Assert.Equal("El directorio de los scripts no existe", applier.ErrorDescripcion);
@@ -107,6 +115,8 @@ namespace ScriptApplier.Tests
             {
                 Assert.IsType<int>(Scalar("Destino", "SELECT OBJECT_ID(@value)", name));
             }
+            // The tables exist now, so the first script fails, and so does the call.
+            Assert.False(Applier("Destino").ApplySqlScript(_data, 0));
         }
 
         [Fact]
@@ -152,9 +162,14 @@ namespace ScriptApplier.Tests
 
             var applier = Applier();
             Assert.False(applier.initInstallDB());
-            Assert.Equal("Ocurrió un error en el proceso de aplicación de los scripts", applier.ErrorDescripcion);
+            Assert.Equal("Ocurrió un error en el proceso de aplicación de los scripts - Error al crear la instancia DB_Directory", applier.ErrorDescripcion);
             Assert.Equal("0.9", Provider("DB_Directory").getSchemaVersion());
             Assert.True(File.Exists(Path.Combine(_backups, "DBDirectory", "DB_Directory.bak")));
+
+            // At the expected version no backup is taken, so a failure restores none.
+            Execute("DB_Directory", "UPDATE SchemaSettings SET SettingValue = @value", "1.0");
+            Assert.False(Applier().initInstallDB());
+            Assert.Equal("1.0", Provider("DB_Directory").getSchemaVersion());
         }
 
         [Fact]

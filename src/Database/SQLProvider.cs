@@ -64,7 +64,7 @@ namespace ScriptApplier.Database
             return (cont >= 1);
         }
 
-        public void execMultipleSqlFile(String directory)
+        public Boolean execMultipleSqlFile(String directory)
         {
             String numScript = String.Empty;
 
@@ -72,27 +72,32 @@ namespace ScriptApplier.Database
             {
                 Logger.Write(new LogEntry(String.Format("{0} - No se pudo establecer conexión con la instancia {1} de SQL Server",
                     MethodInfo.GetCurrentMethod().Name, this._server), "Trace", 0, 1, TraceEventType.Critical, "SQLProvider"));
-                return;
+                return false;
             }
 
             Int32 cont = getCountSqlFile(directory);
             // Scripts must be named 1..N with no gaps, because the count of matching resources
             // sets the upper bound. For example, three resources under "v2" run v2.1.sql, v2.2.sql
-            // and v2.3.sql in that order. A failing script is logged and the loop goes on to the
-            // next one.
+            // and v2.3.sql in that order. A failing script is logged and stops the run, so the
+            // scripts after it, which may rest on it, are not run.
             for (Int32 i = 1; i <= cont; i++)
             {
                 numScript = i.ToString();
                 String file = String.Format("{0}.{1}.sql", directory, numScript);
-                execSqlFile(file);
+                if (!execSqlFile(file))
+                {
+                    this._conn.Close();
+                    return false;
+                }
             }
 
-            // The connection is closed only after all scripts have run. execSimpleSqlFile, by
-            // contrast, leaves it open.
+            // The connection is closed once the scripts have run. execSimpleSqlFile, by contrast,
+            // leaves it open.
             this._conn.Close();
+            return true;
         }
 
-        public void execMultipleSqlFileSystem(String directory)
+        public Boolean execMultipleSqlFileSystem(String directory)
         {
             String numScript = String.Empty;
 
@@ -100,7 +105,7 @@ namespace ScriptApplier.Database
             {
                 Logger.Write(new LogEntry(String.Format("{0} - No se pudo establecer conexión con la instancia {1} de SQL Server",
                     MethodInfo.GetCurrentMethod().Name, this._server), "Trace", 0, 1, TraceEventType.Critical, "SQLProvider"));
-                return;
+                return false;
             }
 
             Int32 cont = Directory.GetFiles(directory, "*.sql", SearchOption.TopDirectoryOnly).Length;
@@ -108,10 +113,15 @@ namespace ScriptApplier.Database
             {
                 numScript = i.ToString() + ".sql";
                 String file = Path.Combine(directory, numScript);
-                execSqlFile(file, false, true);
+                if (!execSqlFile(file, false, true))
+                {
+                    this._conn.Close();
+                    return false;
+                }
             }
 
             this._conn.Close();
+            return true;
         }
 
         /// <summary>
@@ -379,8 +389,9 @@ namespace ScriptApplier.Database
             Assembly currenAssembly = Assembly.GetExecutingAssembly();
             String pathFolder = String.Format("{0}.ScriptsSQL.{1}", currenAssembly.GetName().Name, folderName);
             // The prefix test also matches sibling folders whose names start with folderName,
-            // which would raise the count.
-            return currenAssembly.GetManifestResourceNames().Where(x => x.StartsWith(pathFolder) && x.EndsWith(".sql")).ToArray().Length;
+            // which would raise the count. CreateDataBase.sql is not a numbered script, so it is
+            // not counted.
+            return currenAssembly.GetManifestResourceNames().Where(x => x.StartsWith(pathFolder) && x.EndsWith(".sql") && !x.EndsWith(".CreateDataBase.sql")).ToArray().Length;
         }
 
     }

@@ -49,8 +49,11 @@ namespace ScriptApplier.MapConfig
         /// </summary>
         public void configDictionary()
         {
-            if (!_dictionaryMap.Any()) {
-                loadDictionary();
+            lock (syncRoot)
+            {
+                if (!_dictionaryMap.Any()) {
+                    loadDictionary();
+                }
             }
         }
 

@@ -45,8 +45,11 @@ namespace ScriptApplier.MapConfig
 
         public void configDictionary()
         {
-            if (!_dictionaryMap.Any()) {
-                loadDictionary();
+            lock (syncRoot)
+            {
+                if (!_dictionaryMap.Any()) {
+                    loadDictionary();
+                }
             }
         }
 
