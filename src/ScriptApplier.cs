@@ -196,7 +196,7 @@ namespace ScriptApplier {
 
             if (!dbProvider.existsDB(dbName)) {
                 // Create database
-                if (!createDababase(src)) {
+                if (!createDatabase(src)) {
                     return false;
                 }
 
@@ -244,7 +244,7 @@ namespace ScriptApplier {
 
             if (!dbProvider.existsDB(dbName)) {
                 // Create database
-                if (!createDababase(src)) {
+                if (!createDatabase(src)) {
                     return false;
                 }
                 result = execScriptDB(src, dbName);
@@ -428,7 +428,7 @@ namespace ScriptApplier {
         /// <summary>
         /// CreateDataBase.sql runs against Master because the target database does not exist yet.
         /// </summary>
-        private bool createDababase(string folderName) {
+        private bool createDatabase(string folderName) {
             dbProvider.changeDB("Master");
             if (!dbProvider.execSimpleSqlFile(folderName, "CreateDataBase.sql", false)) {
                 var message = string.Format("{0} - Error al crear {1} en SQL", MethodBase.GetCurrentMethod().Name, folderName);

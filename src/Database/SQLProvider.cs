@@ -343,13 +343,13 @@ namespace ScriptApplier.Database
 
         private String loadFile(String filename, Boolean isFix = false)
         {
-            Assembly currenAssembly = Assembly.GetExecutingAssembly();
+            Assembly currentAssembly = Assembly.GetExecutingAssembly();
             String nameFolder = !isFix ? "ScriptsSQL" : "FixedSQL";
             // The resource name is built as "<assembly>.<folder>.<filename>". For example,
             // "v2.1.sql" resolves to "<assembly>.ScriptsSQL.v2.1.sql".
-            String resourcePath = String.Format("{0}.{1}.{2}", currenAssembly.GetName().Name, nameFolder, filename);
+            String resourcePath = String.Format("{0}.{1}.{2}", currentAssembly.GetName().Name, nameFolder, filename);
 
-            using (Stream stream = currenAssembly.GetManifestResourceStream(resourcePath))
+            using (Stream stream = currentAssembly.GetManifestResourceStream(resourcePath))
             {
                 using (StreamReader reader = new StreamReader(stream))
                 {
@@ -377,21 +377,21 @@ namespace ScriptApplier.Database
 
         private Boolean existSqlFile(String folderName, String filename)
         {
-            Assembly currenAssembly = Assembly.GetExecutingAssembly();
-            String pathFolder = String.Format("{0}.ScriptsSQL.{1}", currenAssembly.GetName().Name, folderName);
+            Assembly currentAssembly = Assembly.GetExecutingAssembly();
+            String pathFolder = String.Format("{0}.ScriptsSQL.{1}", currentAssembly.GetName().Name, folderName);
             // Matching uses only the prefix and suffix, so any resource under the folder that ends
             // with the name counts.
-            return (currenAssembly.GetManifestResourceNames().Where(x => x.StartsWith(pathFolder) && x.EndsWith(filename)).Count() > 0);
+            return (currentAssembly.GetManifestResourceNames().Where(x => x.StartsWith(pathFolder) && x.EndsWith(filename)).Count() > 0);
         }
 
         private Int32 getCountSqlFile(String folderName)
         {
-            Assembly currenAssembly = Assembly.GetExecutingAssembly();
-            String pathFolder = String.Format("{0}.ScriptsSQL.{1}", currenAssembly.GetName().Name, folderName);
+            Assembly currentAssembly = Assembly.GetExecutingAssembly();
+            String pathFolder = String.Format("{0}.ScriptsSQL.{1}", currentAssembly.GetName().Name, folderName);
             // The prefix test also matches sibling folders whose names start with folderName,
             // which would raise the count. CreateDataBase.sql is not a numbered script, so it is
             // not counted.
-            return currenAssembly.GetManifestResourceNames().Where(x => x.StartsWith(pathFolder) && x.EndsWith(".sql") && !x.EndsWith(".CreateDataBase.sql")).ToArray().Length;
+            return currentAssembly.GetManifestResourceNames().Where(x => x.StartsWith(pathFolder) && x.EndsWith(".sql") && !x.EndsWith(".CreateDataBase.sql")).ToArray().Length;
         }
 
     }

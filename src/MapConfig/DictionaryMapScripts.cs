@@ -94,7 +94,7 @@ namespace ScriptApplier.MapConfig
 
         private List<string> getScripts(string instance)
         {
-            // CreateDataBase.sql is excluded because createDababase runs it separately against
+            // CreateDataBase.sql is excluded because createDatabase runs it separately against
             // Master before the other scripts.
             return ((_dictionaryMap.Where(c => c.Instance.Equals(instance, System.StringComparison.Ordinal) && c.SpName != "CreateDataBase.sql").OrderBy(c => c.Order)).
                 Select(c => c.SpName)).ToList();
