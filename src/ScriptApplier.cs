@@ -272,9 +272,7 @@ namespace ScriptApplier {
         private bool applyMaster() {
             var src = "Master";
             var dbName = "Master";
-            var result = 0;
-
-            result = schemaValidateDB(dbName, dbName);
+            var result = schemaValidateDB(dbName, dbName);
             if (result != 1 && !applyOptionStep(result, src, dbName, false)) {
                 launchException(dbName);
             }

@@ -66,8 +66,6 @@ namespace ScriptApplier.Database
 
         public Boolean execMultipleSqlFile(String directory)
         {
-            String numScript = String.Empty;
-
             if (!connectDB())
             {
                 Logger.Write(new LogEntry(String.Format("{0} - No se pudo establecer conexión con la instancia {1} de SQL Server",
@@ -82,8 +80,7 @@ namespace ScriptApplier.Database
             // scripts after it, which may rest on it, are not run.
             for (Int32 i = 1; i <= cont; i++)
             {
-                numScript = i.ToString();
-                String file = String.Format("{0}.{1}.sql", directory, numScript);
+                String file = String.Format("{0}.{1}.sql", directory, i);
                 if (!execSqlFile(file))
                 {
                     this._conn.Close();
@@ -99,8 +96,6 @@ namespace ScriptApplier.Database
 
         public Boolean execMultipleSqlFileSystem(String directory)
         {
-            String numScript = String.Empty;
-
             if (!connectDB())
             {
                 Logger.Write(new LogEntry(String.Format("{0} - No se pudo establecer conexión con la instancia {1} de SQL Server",
@@ -111,8 +106,7 @@ namespace ScriptApplier.Database
             Int32 cont = Directory.GetFiles(directory, "*.sql", SearchOption.TopDirectoryOnly).Length;
             for (Int32 i = 1; i <= cont; i++)
             {
-                numScript = i.ToString() + ".sql";
-                String file = Path.Combine(directory, numScript);
+                String file = Path.Combine(directory, i + ".sql");
                 if (!execSqlFile(file, false, true))
                 {
                     this._conn.Close();
@@ -245,10 +239,9 @@ namespace ScriptApplier.Database
         {
             try
             {
-                SqlCommand cmd;
                 // With isFS the name is a disk path. Otherwise it is an embedded resource under
                 // ScriptsSQL, or under FixedSQL when isFix is set.
-                cmd = new SqlCommand(!isFS ? loadFile(filename, isFix) : loadFileSystem(filename), this._conn);
+                SqlCommand cmd = new SqlCommand(!isFS ? loadFile(filename, isFix) : loadFileSystem(filename), this._conn);
                 cmd.CommandType = CommandType.Text;
                 // A timeout of 0 means no limit, so long scripts, backups and restores are never
                 // cut off by the client.

@@ -86,12 +86,11 @@ namespace ScriptApplier.MapConfig
                 {
                     using (var reader = new System.IO.StreamReader(stream))
                     {
-                        string linea = string.Empty;
                         // The CSV has no header and each line is "order,file,instance", for
                         // example "2,Fix.sql,Master". Reading stops at the first empty line. A
                         // malformed line throws, which is logged, and the rows read before it are
                         // kept.
-                        linea = reader.ReadLine();
+                        string linea = reader.ReadLine();
                         do
                         {
                             var values = linea.Split(',');

@@ -70,8 +70,7 @@ namespace ScriptApplier.MapConfig
                 {
                     using (var reader = new System.IO.StreamReader(stream))
                     {
-                        string linea = string.Empty;
-                        linea = reader.ReadLine();
+                        string linea = reader.ReadLine();
                         do
                         {
                             var values = linea.Split(',');
